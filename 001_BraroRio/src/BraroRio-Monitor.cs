@@ -94,7 +94,7 @@ namespace BraroRio
             {
                 // Sidik cocok dengan malware yang dikenal: karantina tanpa bertanya.
                 var dipindah = Karantinakan(jalur, sha!, keluarga);
-                kejadian = new Kejadian(DateTime.Now, nama, Inti.Tingkat.Anas,
+                kejadian = new Kejadian(DateTime.Now, nama, Inti.Tingkat.Bahaya,
                     $"Cocok dengan malware yang dikenal ({(keluarga == "" ? "tanpa nama" : keluarga)}). " +
                     (dipindah == null ? "Berkas tidak bisa dipindahkan; hapus sendiri." : "Dipindahkan ke karantina Syvonex."),
                     dipindah);
@@ -104,19 +104,19 @@ namespace BraroRio
                 // The existence check comes after the scan because Defender may remove the file
                 // itself; that case is still recorded.
                 var vonis = await Defender.PindaiBerkasAsync(jalur);
-                // Any verdict other than Bersih or Anas is shown as clean, with a note that
+                // Any verdict other than Bersih or Bahaya is shown as clean, with a note that
                 // Defender was unavailable.
                 kejadian = vonis switch
                 {
                     Inti.Tingkat.Bersih => new Kejadian(DateTime.Now, nama, Inti.Tingkat.Bersih,
                         "Tidak cocok dengan daftar malware; Windows Defender tidak menemukan ancaman."),
-                    Inti.Tingkat.Anas => new Kejadian(DateTime.Now, nama, Inti.Tingkat.Anas,
+                    Inti.Tingkat.Bahaya => new Kejadian(DateTime.Now, nama, Inti.Tingkat.Bahaya,
                         "Windows Defender menemukan ancaman dan menanganinya (lihat Keamanan Windows > Riwayat perlindungan)."),
                     _ => new Kejadian(DateTime.Now, nama, Inti.Tingkat.Bersih,
                         "Tidak cocok dengan daftar malware. (Pemindaian Defender tidak tersedia di PC ini.)"),
                 };
                 // Berkas hilang sendiri = pengguna memindahkan/menghapusnya; itu tindakan pengguna, bukan temuan.
-                if (!File.Exists(jalur) && vonis != Inti.Tingkat.Anas) return null;
+                if (!File.Exists(jalur) && vonis != Inti.Tingkat.Bahaya) return null;
             }
 
             Catat(kejadian);

@@ -16,7 +16,7 @@ static class Tampilan
     /// </summary>
     public static Color Warna(Inti.Tingkat t) => t switch
     {
-        Inti.Tingkat.Berbahaya => Merah,
+        Inti.Tingkat.Bahaya => Merah,
         Inti.Tingkat.Mencurigakan => Kuning,
         _ => Toska,
     };
