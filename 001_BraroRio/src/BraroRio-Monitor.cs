@@ -61,13 +61,17 @@ namespace BraroRio
         private readonly System.Collections.Concurrent.ConcurrentDictionary<string, byte> _sedang =
             new(StringComparer.OrdinalIgnoreCase); // jalur yang SEDANG diperiksa (tak dipindai dobel)
 
+        /// <summary>Jalur yang baru dipulihkan pengguna: kemunculannya di Unduhan tidak dikarantina lagi.</summary>
+        private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, byte> _dipulihkan =
+            new(StringComparer.OrdinalIgnoreCase);
+
         /// <summary>
         /// Saving a download can fire Created and then Renamed for the same path; the second is
         /// dropped while the first check runs. Keys ignore case, as Windows paths do.
         /// </summary>
         private void Antre(string jalur)
         {
-            if (Inti.Aturan.Abaikan(Path.GetFileName(jalur)) || !_sedang.TryAdd(jalur, 0)) return;
+            if (Inti.Aturan.Abaikan(Path.GetFileName(jalur)) || _dipulihkan.TryRemove(jalur, out _) || !_sedang.TryAdd(jalur, 0)) return;
             // Runs off the watcher thread so its buffer keeps draining while a check waits up to
             // 30 minutes.
             _ = Task.Run(async () =>
@@ -186,7 +190,10 @@ namespace BraroRio
                 if (File.Exists(asal))
                     asal = Path.Combine(Path.GetDirectoryName(asal)!, "dipulihkan_" + Path.GetFileName(asal));
                 // If the "dipulihkan_" name is also taken, File.Move throws and null is returned.
-                File.Move(jalurKarantina, asal);
+                // Dicatat sebelum dipindah, supaya pengawas yang melihatnya muncul sudah tahu.
+                _dipulihkan[asal] = 0;
+                try { File.Move(jalurKarantina, asal); }
+                catch (Exception) { _dipulihkan.TryRemove(asal, out _); throw; }
                 // The sidecar is removed only after the move succeeded, so a failed restore can be
                 // tried again.
                 File.Delete(jalurKarantina + ".json");

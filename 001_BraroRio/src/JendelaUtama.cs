@@ -95,6 +95,7 @@ internal sealed class JendelaUtama : Form
             tambahIzin,
             _izin)));
 
+        _kabar.Margin = new Padding(12, 0, 12, 6);
         var susunan = Susun(kepala, _barPembaruan, status, tombol, _kabar, tab);
         susunan.Padding = Padding.Empty;
         Controls.Add(susunan);
