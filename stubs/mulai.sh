@@ -2,7 +2,7 @@
 # Menjalankan BraroRio di Linux dengan pengganti dari stubs/ untuk yang tak ada di sini: Windows
 # Defender (MpCmdRun.exe, powershell.exe), situs unduhan (situs.py di 127.0.0.1:443, dengan
 # pembaruan.example dan shield.example di /etc/hosts), berkas hosts Windows (stubs/drivers/etc/hosts)
-# dan UAC (program dibundel mkbundle, jadi relaunch "runas"-nya menjalankan program itu sendiri).
+# dan peluncuran .exe Windows dengan UAC (Peluncur.cs dibundel mkbundle: relaunch "runas" dan installer).
 # Sebagai root (port 443, /etc/hosts, sertifikat): bash stubs/mulai.sh [--latar] [--uji-pembaruan SITUS]
 set -euo pipefail
 stubs="$(cd "$(dirname "$0")" && pwd)"
@@ -12,8 +12,9 @@ dibuat="$stubs/dibuat"
 command -v mkbundle >/dev/null || { apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq \
   mono-devel libmono-system-windows-forms4.0-cil libgdiplus xvfb ca-certificates-mono; }
 dotnet build "$stubs/../001_BraroRio/BraroRio.csproj" -nologo -v q
-(cd "$keluaran" && mkbundle --simple -o braro BraroRio.exe -L . -L /usr/lib/mono/4.5 \
-  --machine-config /etc/mono/4.5/machine.config --config /etc/mono/config >/dev/null)
+# Bundel "braro" (Peluncur.cs) menjalankan BraroRio.exe, atau installer yang dijalankan program.
+(cd "$keluaran" && mcs -nologo -out:Peluncur.exe "$stubs/Peluncur.cs" && mkbundle --simple -o braro Peluncur.exe -L . \
+  -L /usr/lib/mono/4.5 --machine-config /etc/mono/4.5/machine.config --config /etc/mono/config >/dev/null)
 mkdir -p "$HOME/Downloads"
 
 # Situs tiruan: sertifikatnya dibuat sekali dan dipercaya sistem serta Mono (cert-sync).
