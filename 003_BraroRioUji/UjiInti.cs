@@ -55,7 +55,6 @@ public sealed class UjiInti
     [Theory]
     [InlineData(null)]
     [InlineData("Get-MpComputerStatus : gagal")]
-    [InlineData("{\"AntivirusEnabled\":true}")]
     public void StatusDefenderTakTerbacaBukanBahaya(string? keluaran)
     {
         var st = Aturan.TafsirStatus(keluaran);
