@@ -28,11 +28,14 @@ public sealed class Feed
             var bagian = baris.Split([' ', '\t'], 2, StringSplitOptions.RemoveEmptyEntries);
             var sha = bagian[0].ToLowerInvariant();
             // Baris yang bukan SHA-256 dilewati, seperti domain tak sah di DaftarIklan.
-            if (sha.Length != 64 || !sha.All(Uri.IsHexDigit)) continue;
+            if (!SidikSah(sha)) continue;
             keluarga[sha] = bagian.Length > 1 ? bagian[1].Trim() : "";
         }
         return new Feed(keluarga);
     }
+
+    /// <summary>64 digit heksa: bentuk SHA-256 di feed dan di berkas versi.</summary>
+    internal static bool SidikSah(string sha) => sha.Length == 64 && sha.All(Uri.IsHexDigit);
 
     /// <summary>Nama keluarga ("" bila tercantum tanpa nama), atau null bila tidak tercantum.</summary>
     public string? Cari(string sha256) => _keluarga.TryGetValue(sha256.ToLowerInvariant(), out var nama) ? nama : null;

@@ -21,7 +21,7 @@ public static class Pembaruan
         var versi = Version.Parse(akar.GetProperty("versi").GetString()!);
         var url = new Uri(new Uri(asal.TrimEnd('/') + "/"), akar.GetProperty("url").GetString()!);
         var sha = akar.GetProperty("sha256").GetString()!.ToLowerInvariant();
-        if (sha.Length != 64 || !sha.All(Uri.IsHexDigit)) throw new FormatException("sha256 bukan SHA-256: " + sha);
+        if (!Feed.SidikSah(sha)) throw new FormatException("sha256 bukan SHA-256: " + sha);
         return new InfoVersi(versi, url.AbsoluteUri, sha);
     }
 
