@@ -57,4 +57,19 @@ public sealed class UjiBlokirIklan : IDisposable
         Assert.Equal(1, BlokirIklan.ModeBaris(["--tulis-hosts"]));
         Assert.Equal(Asli, File.ReadAllText(Hosts.Jalur));
     }
+
+    [Fact]
+    public void HostsTerkunciGagalTanpaMengubahnya()
+    {
+        var daftar = Daftar("iklan-untuk-hosts.txt", "# 2026-11-01\nads.example.com\n");
+        Assert.Equal(0, BlokirIklan.ModeBaris(["--tulis-hosts", daftar]));
+        var isi = File.ReadAllText(Hosts.Jalur);
+
+        using (new FileStream(Hosts.Jalur, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+        {
+            Assert.Equal(2, BlokirIklan.ModeBaris(["--lepas-hosts"]));
+            Assert.Equal(2, BlokirIklan.ModeBaris(["--tulis-hosts", daftar]));
+        }
+        Assert.Equal(isi, File.ReadAllText(Hosts.Jalur));
+    }
 }

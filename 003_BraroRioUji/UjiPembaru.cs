@@ -1,4 +1,5 @@
 using System.Net;
+using System.Windows.Forms;
 
 namespace BraroRio.Uji;
 
@@ -7,6 +8,7 @@ public sealed class UjiPembaru : IDisposable
 {
     private readonly HttpListener _situs = new();
     private readonly string _asal;
+    private readonly List<string> _diminta = new();
 
     public UjiPembaru()
     {
@@ -31,6 +33,7 @@ public sealed class UjiPembaru : IDisposable
         while (_situs.IsListening)
         {
             var c = await _situs.GetContextAsync();
+            lock (_diminta) _diminta.Add(c.Request.Url!.AbsolutePath);
             var isi = System.Text.Encoding.UTF8.GetBytes(c.Request.Url!.AbsolutePath switch
             {
                 "/unduh/versi-windows.json" =>
@@ -57,6 +60,24 @@ public sealed class UjiPembaru : IDisposable
         Assert.Equal(100, kemajuan.Last());
         Assert.False(File.Exists(Path.Combine(Path.GetTempPath(), "BraroRio-Setup-99.1.0.exe")));
     }
+
+    [Fact]
+    public void PembaruanLangsungMenungguCekDariJendela()
+    {
+        // Jendela yang dibuka saat mulai sudah memulai cek versi; pembaruan langsung tetap mengunduh.
+        Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads"));
+        Baki? baki = null;
+        var ui = new Thread(() => Application.Run(baki = new Baki(tampilkan: true, perbaruiLangsung: true))) { IsBackground = true };
+        ui.SetApartmentState(ApartmentState.STA);
+        ui.Start();
+        var installer = "/unduh/BraroRio-Setup-99.1.0.exe";
+        for (var i = 0; i < 200 && !Diminta(installer); i++) Thread.Sleep(100);
+        Assert.True(Diminta(installer));
+        Application.OpenForms[0].Invoke(new Action(baki!.ExitThread));
+        Assert.True(ui.Join(5000));
+    }
+
+    private bool Diminta(string jalur) { lock (_diminta) return _diminta.Contains(jalur); }
 
     [Fact]
     public void SisaInstallerLamaDihapusYangBaruDisimpan()

@@ -95,6 +95,9 @@ internal sealed class Baki : ApplicationContext
             {
                 if (perbaruiLangsung)
                 {
+                    // A check already running (the window opened at start) is waited for first,
+                    // because an overlapping check returns at once without a version.
+                    while (_sedangCekVersi) await Task.Delay(200);
                     await CekVersiAsync();
                     if (_versiBaru is not null) await PerbaruiAsync();
                 }

@@ -57,8 +57,9 @@ static class Defender
             // stall the child.
             _ = p.StandardError.ReadToEndAsync();
             using var batas_cts = new CancellationTokenSource(batas);
-            // When the time limit passes, the wait throws and the method returns (-1, ""); the
-            // child process is not killed.
+            // When the time limit passes, the child process is killed, the wait throws and the
+            // method returns (-1, "").
+            using var bunuh = batas_cts.Token.Register(() => { try { p.Kill(); } catch (Exception) { } });
             await p.WaitForExitAsync(batas_cts.Token);
             return (p.ExitCode, await baca);
         }

@@ -61,7 +61,7 @@ static class BlokirIklan
         catch (Exception) { return false; }
     }
 
-    static string BacaHosts()
+    static string BacaHosts(bool lempar = false)
     {
         try
         {
@@ -69,7 +69,7 @@ static class BlokirIklan
             // survive a round trip unchanged.
             return File.Exists(Inti.Hosts.Jalur) ? File.ReadAllText(Inti.Hosts.Jalur, System.Text.Encoding.Latin1) : "";
         }
-        catch (Exception) { return ""; }
+        catch (Exception) when (!lempar) { return ""; }
     }
 
     /// <summary>Sudah terpasang? Dan daftar apa yang tertulis di sana.</summary>
@@ -154,7 +154,8 @@ static class BlokirIklan
     {
         try
         {
-            var isi = BacaHosts();
+            // An unreadable hosts fails the mode (2) instead of being taken as empty.
+            var isi = BacaHosts(lempar: true);
             // args[0] is read without a length check; an empty array lands in the catch and
             // returns 2.
             switch (args[0])

@@ -31,7 +31,7 @@ public static partial class Hosts
         // the file.
         var daftar = isi.IndexOf("\n" + BarisDaftar, awal, StringComparison.Ordinal);
         if (daftar < 0) return null;
-        var m = PolaTanggal().Match(isi, daftar);
+        var m = PolaTanggal().Match(isi, daftar, AkhirBaris(isi, daftar + 1) - daftar);
         return m.Success ? m.Value : null;
     }
 
