@@ -6,12 +6,12 @@
 # Sebagai root (port 443, /etc/hosts, sertifikat): bash stubs/mulai.sh [--latar] [--uji-pembaruan SITUS]
 set -euo pipefail
 stubs="$(cd "$(dirname "$0")" && pwd)"
-keluaran="$stubs/../001_BraroRio/bin/Debug/net48"
+keluaran="$stubs/../BraroRio/bin/Debug/net48"
 dibuat="$stubs/dibuat"
 
 command -v mkbundle >/dev/null || { apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq \
   mono-devel libmono-system-windows-forms4.0-cil libgdiplus xvfb ca-certificates-mono; }
-dotnet build "$stubs/../001_BraroRio/BraroRio.csproj" -nologo -v q
+dotnet build "$stubs/../BraroRio/BraroRio.csproj" -nologo -v q
 # Bundel "braro" (Peluncur.cs) menjalankan BraroRio.exe, atau installer yang dijalankan program.
 (cd "$keluaran" && mcs -nologo -out:Peluncur.exe "$stubs/Peluncur.cs" && mkbundle --simple -o braro Peluncur.exe -L . \
   -L /usr/lib/mono/4.5 --machine-config /etc/mono/4.5/machine.config --config /etc/mono/config >/dev/null)
