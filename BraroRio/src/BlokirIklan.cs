@@ -176,17 +176,17 @@ static class BlokirIklan
                     // date.
                     var cap = new string((naskah.FirstOrDefault() ?? "").Where(
                         c => char.IsAsciiDigit(c) || c == '-').Take(10).ToArray());
-                    var izin = naskah.Skip(1).Where(Inti.DaftarIklan.Sah).ToList();
+                    var domain = naskah.Skip(1).Where(Inti.DaftarIklan.Sah).ToList();
                     // Berkas tanpa satu pun domain sah = bukan daftar kita.
-                    if (izin.Count == 0) return 3;
+                    if (domain.Count == 0) return 3;
                     // Keaslian hosts dicatat sekali saat masih asli, supaya bisa dikembalikan permanen.
                     var cadangan = Inti.Hosts.Jalur + ".syvonex-cadangan";
                     // The backup is taken only while hosts has no block yet and no backup exists,
                     // so later runs never overwrite the untouched copy.
                     if (!Inti.Hosts.Aktif(isi) && !File.Exists(cadangan)
                         && File.Exists(Inti.Hosts.Jalur)) File.Copy(Inti.Hosts.Jalur, cadangan);
-                    Tulis(Inti.Hosts.Gabung(isi, izin, cap));
-                    Catatan.Tulis($"hosts: blok iklan ditulis ({izin.Count} domain, daftar {cap})");
+                    Tulis(Inti.Hosts.Gabung(isi, domain, cap));
+                    Catatan.Tulis($"hosts: blok iklan ditulis ({domain.Count} domain, daftar {cap})");
                     return 0;
                 default:
                     return 1;

@@ -56,11 +56,11 @@ static class Defender
             // Stderr is drained as well even though it is discarded, so a full error pipe cannot
             // stall the child.
             _ = p.StandardError.ReadToEndAsync();
-            using var batas_cts = new CancellationTokenSource(batas);
+            using var tenggat = new CancellationTokenSource(batas);
             // When the time limit passes, the child process is killed, the wait throws and the
             // method returns (-1, "").
-            using var bunuh = batas_cts.Token.Register(() => { try { p.Kill(); } catch (Exception) { } });
-            await p.WaitForExitAsync(batas_cts.Token);
+            using var bunuh = tenggat.Token.Register(() => { try { p.Kill(); } catch (Exception) { } });
+            await p.WaitForExitAsync(tenggat.Token);
             return (p.ExitCode, await baca);
         }
         catch (Exception) { return (-1, ""); }
