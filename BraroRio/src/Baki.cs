@@ -9,7 +9,7 @@ internal sealed class Baki : ApplicationContext
     private readonly Penjaga _penjaga;
     private readonly JendelaUtama _jendela;
     private readonly SynchronizationContext _ui;
-    private readonly System.Windows.Forms.Timer _harian;
+    private readonly System.Windows.Forms.Timer _berkala;
     private readonly ToolStripMenuItem _menuPerbarui;
     private InfoVersi? _versiBaru;
     private bool _sedangCekVersi;
@@ -58,9 +58,9 @@ internal sealed class Baki : ApplicationContext
         Sinyal.Dengar(() => _ui.Post(_ => Tampilkan(), null));
 
         // Tiap enam jam: cek Defender dan versi; daftar ancaman dan iklan tiap dua putaran.
-        _harian = new System.Windows.Forms.Timer { Interval = 6 * 60 * 60 * 1000 };
+        _berkala = new System.Windows.Forms.Timer { Interval = 6 * 60 * 60 * 1000 };
         int putaran = 0;
-        _harian.Tick += async (_, _) =>
+        _berkala.Tick += async (_, _) =>
         {
             // The counter is incremented before the test, so the lists refresh on every second
             // tick (every 12 hours). The first tick skips them because startup already refreshed
@@ -75,7 +75,7 @@ internal sealed class Baki : ApplicationContext
             await CekVersiAsync();
             Pembaru.BersihkanSisa();
         };
-        _harian.Start();
+        _berkala.Start();
 
         // Segarkan daftar di utas latar saat baru menyala.
         _ = Task.Run(async () =>
@@ -169,8 +169,7 @@ internal sealed class Baki : ApplicationContext
         // The menu stays disabled while the install runs, so it cannot start twice. It is enabled
         // again only when the install fails.
         _menuPerbarui.Enabled = false;
-        var jendela = _jendela.PasangPembaruanAsync(_versiBaru);
-        var gagal = await jendela;
+        var gagal = await _jendela.PasangPembaruanAsync(_versiBaru);
         Catatan.Tulis($"pasang pembaruan {_versiBaru.Versi}: {gagal ?? "installer dijalankan, app keluar"}");
         // A null result means the installer was started, so the app quits and leaves the files to
         // it.

@@ -73,7 +73,7 @@ namespace BraroRio
                     return "Unduhan pembaruan tidak cocok dengan sidik resminya (rusak atau tertukar), jadi TIDAK dipasang. Coba lagi nanti.";
                 }
                 // /S = pemasangan senyap.
-                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(tujuan, "/S") { UseShellExecute = true });
+                Process.Start(new ProcessStartInfo(tujuan, "/S") { UseShellExecute = true });
                 return null;
             }
             catch (Exception ex)

@@ -2,7 +2,7 @@ using System.Text.Json;
 
 namespace BraroRio
 {
-    /// <summary>Satu berkas yang dipriksa, untuk ditampilkan di riwayat.</summary>
+    /// <summary>Satu berkas yang diperiksa, untuk ditampilkan di riwayat.</summary>
     public sealed record Kejadian(DateTime Waktu, string Berkas, Inti.Tingkat Tingkat, string Keterangan, string? JalurKarantina = null);
 
     /// <summary>
@@ -15,7 +15,7 @@ namespace BraroRio
     {
         public const string UrlFeed = "https://pembaruan.example/feed/windows.txt.gz";
 
-        private readonly System.IO.FileSystemWatcher _pengawas;
+        private readonly FileSystemWatcher _pengawas;
 
         public event Action<Kejadian>? Ditemukan;
 
@@ -44,10 +44,10 @@ namespace BraroRio
             // Event Created muncul saat file dibuat (sebelum selesai diunduh), jadi baru diperiksa
             // setelah ukurannya stabil. Peramban mengunduh sambil menulis .crdownload / .tmp;
             // saat disimpan, berkas dinamai ulang sehingga memicu Renamed.
-            _pengawas = new System.IO.FileSystemWatcher(FolderUnduhan)
+            _pengawas = new FileSystemWatcher(FolderUnduhan)
             {
                 IncludeSubdirectories = false,
-                NotifyFilter = System.IO.NotifyFilters.FileName | System.IO.NotifyFilters.Size | System.IO.NotifyFilters.LastWrite,
+                NotifyFilter = NotifyFilters.FileName | NotifyFilters.Size | NotifyFilters.LastWrite,
                 InternalBufferSize = 64 * 1024,  // tingkatkan dari default (sekitar 8K) agar tak menjatuhkan event unduhan masif
             };
             _pengawas.Created += (_, e) => Antre(e.FullPath);
@@ -250,10 +250,10 @@ namespace BraroRio
         {
             try
             {
-                var pembaruan = BerkasFeed; // feed hasil pembaruan ditulis ke sini
-                if (File.Exists(pembaruan))
+                // feed hasil pembaruan ditulis ke sini
+                if (File.Exists(BerkasFeed))
                 {
-                    using var s = File.OpenRead(pembaruan);
+                    using var s = File.OpenRead(BerkasFeed);
                     Feed = Inti.Feed.DariGzip(s);
                 }
             }
